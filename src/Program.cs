@@ -204,7 +204,8 @@ namespace NativeDownloader
                 if (string.IsNullOrWhiteSpace(qrUrl)) throw new InvalidOperationException("二维码地址为空");
                 qrBox.LoadAsync(qrUrl);
                 qrBox.Visible = true;
-                statusLabel.Text = "请使用微信扫一扫完成支付，支付成功后自动下载。";
+                string couponText = useCoupon && couponAmount > 0 ? "已使用优惠券 ¥" + couponAmount.ToString("0.00", CultureInfo.InvariantCulture) + "。" : "";
+                statusLabel.Text = couponText + "请使用微信扫一扫完成支付，支付成功后自动下载。";
                 pollTimer.Start();
             }
             catch (Exception ex)
