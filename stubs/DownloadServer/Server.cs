@@ -27,7 +27,7 @@ namespace DownloadServer
 
         private readonly JavaScriptSerializer serializer = new JavaScriptSerializer();
         private readonly HttpListener listener = new HttpListener();
-        private readonly List<Dictionary<string, object>> catalog = new List<Dictionary<string, object>>();
+        private readonly object[] catalog;
         private readonly Dictionary<string, Order> orders = new Dictionary<string, Order>();
         public int OrderTimeoutSeconds;
 
@@ -36,7 +36,7 @@ namespace DownloadServer
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog.json");
             Dictionary<string, object> data = (Dictionary<string, object>)serializer.DeserializeObject(File.ReadAllText(path, Encoding.UTF8));
             OrderTimeoutSeconds = Convert.ToInt32(data["orderTimeoutSeconds"], CultureInfo.InvariantCulture);
-            foreach (object entry in (object[])data["software"]) catalog.Add((Dictionary<string, object>)entry);
+            catalog = (object[])data["software"];
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             new Thread(Listen) { IsBackground = true }.Start();
@@ -173,11 +173,13 @@ namespace DownloadServer
         {
             Dictionary<string, object> data = new Dictionary<string, object>();
             data["versionId"] = software["versionId"];
-            data["requiresPayment"] = Amount(software, "price") > 0;
-            data["originalAmount"] = Amount(software, "price");
-            data["couponAmount"] = Amount(software, "coupon");
-            data["discountedAmount"] = Amount(software, "price") - Amount(software, "coupon");
-            if (Amount(software, "price") == 0) data["downloadUrl"] = FileUrl(software);
+            decimal price = Amount(software, "price");
+            decimal coupon = Amount(software, "coupon");
+            data["requiresPayment"] = price > 0;
+            data["originalAmount"] = price;
+            data["couponAmount"] = coupon;
+            data["discountedAmount"] = price - coupon;
+            if (price == 0) data["downloadUrl"] = FileUrl(software);
             return data;
         }
 
