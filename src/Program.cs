@@ -224,7 +224,7 @@ namespace NativeDownloader
                 {
                     pollTimer.Stop();
                     string downloadUrl = GetString(status, "downloadUrl");
-                    if (string.IsNullOrWhiteSpace(downloadUrl)) throw new InvalidOperationException("支付成功但下载地址为空");
+                    if (string.IsNullOrWhiteSpace(downloadUrl)) { ShowError("支付成功但下载地址为空"); return; }
                     statusLabel.Text = "支付成功，正在开始下载...";
                     StartDownload(downloadUrl);
                 }

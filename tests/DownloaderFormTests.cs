@@ -190,6 +190,15 @@ namespace NativeDownloader.Tests
                 WaitFor(() => Field<Button>(form, "primaryButton").Text == "重试");
                 Assert.Equal("软件不存在", Status(form));
             }
+            using (new Server(port) { OmitDownloadUrl = true })
+            using (DownloaderForm form = Open("{\"serverUrl\": URL, \"softwareId\": 2}"))
+            {
+                WaitFor(() => Field<PictureBox>(form, "qrBox").Visible);
+                new WebClient().UploadString("http://127.0.0.1:" + port + "/stub/orders/" + Field<string>(form, "currentOrderNo") + "/pay", "");
+                WaitFor(() => Field<Button>(form, "primaryButton").Text == "重试");
+                Assert.Equal("支付成功但下载地址为空", Status(form));
+                Assert.False(Field<PictureBox>(form, "qrBox").Visible);
+            }
         }
     }
 }

@@ -30,6 +30,7 @@ namespace DownloadServer
         private readonly object[] catalog;
         private readonly Dictionary<string, Order> orders = new Dictionary<string, Order>();
         public int OrderTimeoutSeconds;
+        public bool OmitDownloadUrl;
 
         public Server(int port)
         {
@@ -209,7 +210,7 @@ namespace DownloadServer
             data["paid"] = order.PaidTime != null;
             data["paidTime"] = order.PaidTime;
             data["orderStatus"] = order.PaidTime != null ? "SUCCESS" : DateTime.Now - order.Created > TimeSpan.FromSeconds(OrderTimeoutSeconds) ? "CLOSED" : "NOTPAY";
-            if (order.PaidTime != null) data["downloadUrl"] = FileUrl(order.Software) + "?order=" + order.OrderNo;
+            if (order.PaidTime != null && !OmitDownloadUrl) data["downloadUrl"] = FileUrl(order.Software) + "?order=" + order.OrderNo;
             return data;
         }
 
