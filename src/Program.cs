@@ -279,6 +279,7 @@ namespace NativeDownloader
         {
             if (e.Error != null)
             {
+                File.Delete(downloadedFilePath);
                 ShowError("下载失败：" + e.Error.Message);
                 return;
             }

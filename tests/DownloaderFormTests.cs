@@ -199,6 +199,19 @@ namespace NativeDownloader.Tests
                 Assert.Equal("支付成功但下载地址为空", Status(form));
                 Assert.False(Field<PictureBox>(form, "qrBox").Visible);
             }
+            using (DownloaderForm form = Open("{\"serverUrl\": URL, \"softwareId\": 1}"))
+            {
+                Button primary = Field<Button>(form, "primaryButton");
+                using (new Server(port)) WaitFor(() => Field<Label>(form, "priceLabel").Text == "免费获取");
+                primary.PerformClick();
+                WaitFor(() => primary.Text == "重试");
+                Assert.StartsWith("下载失败：", Status(form));
+                using (new Server(port))
+                {
+                    primary.PerformClick();
+                    WaitForDownload(form);
+                }
+            }
         }
     }
 }
