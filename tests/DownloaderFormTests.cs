@@ -152,7 +152,9 @@ namespace NativeDownloader.Tests
             using (DownloaderForm form = Open("{\"serverUrl\": URL, \"softwareId\": 2}"))
             {
                 server.OrderTimeoutSeconds = 1;
-                WaitFor(() => Field<PictureBox>(form, "qrBox").Image != null);
+                bool loaded = false;
+                Field<PictureBox>(form, "qrBox").LoadCompleted += delegate { loaded = true; };
+                WaitFor(() => loaded);
                 Field<Button>(form, "couponButton").PerformClick();
                 Assert.Equal("支付金额：¥39.90", Field<Label>(form, "priceLabel").Text);
                 Assert.Equal("已使用优惠券 ¥10.00。请使用微信扫一扫完成支付，支付成功后自动下载。", Status(form));
