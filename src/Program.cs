@@ -378,8 +378,7 @@ namespace NativeDownloader
             try
             {
                 Uri uri = new Uri(url);
-                string pathname = uri.AbsolutePath;
-                string name = Path.GetFileName(pathname);
+                string name = Path.GetFileName(uri.AbsolutePath);
                 if (!string.IsNullOrWhiteSpace(name) && name.Contains(".")) return Uri.UnescapeDataString(name);
             }
             catch { }
