@@ -61,6 +61,11 @@ namespace NativeDownloader.Tests
             return File.ReadAllText(path).Trim();
         }
 
+        private void Pay(DownloaderForm form)
+        {
+            new WebClient().UploadString("http://127.0.0.1:" + port + "/stub/orders/" + Field<string>(form, "currentOrderNo") + "/pay", "");
+        }
+
         private static void WaitForDownload(DownloaderForm form)
         {
             WaitFor(() => Field<Button>(form, "primaryButton").Text == "重新打开");
@@ -133,7 +138,7 @@ namespace NativeDownloader.Tests
                 {
                     WaitFor(() => Field<PictureBox>(form, "qrBox").Image != null);
                     Assert.Equal("请使用微信扫一扫完成支付，支付成功后自动下载。", Status(form));
-                    new WebClient().UploadString("http://127.0.0.1:" + port + "/stub/orders/" + Field<string>(form, "currentOrderNo") + "/pay", "");
+                    Pay(form);
                     WaitForDownload(form);
                     Assert.True(File.Exists(Field<string>(form, "downloadedFilePath")));
                 }
@@ -196,7 +201,7 @@ namespace NativeDownloader.Tests
             using (DownloaderForm form = Open("{\"serverUrl\": URL, \"softwareId\": 2}"))
             {
                 WaitFor(() => Field<PictureBox>(form, "qrBox").Visible);
-                new WebClient().UploadString("http://127.0.0.1:" + port + "/stub/orders/" + Field<string>(form, "currentOrderNo") + "/pay", "");
+                Pay(form);
                 WaitFor(() => Field<Button>(form, "primaryButton").Text == "重试");
                 Assert.Equal("支付成功但下载地址为空", Status(form));
                 Assert.False(Field<PictureBox>(form, "qrBox").Visible);
